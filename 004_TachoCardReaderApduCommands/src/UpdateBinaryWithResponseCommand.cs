@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using Tacho.CardReader.Apdu.Exceptions;
+using PCSC;
+
+namespace Tacho.CardReader.Apdu.Commands
+{
+    /// <summary>
+    /// Reached through 0xD7, including CLA 0x0C with INS 0xD6.
+    /// </summary>
+    public class UpdateBinaryWithResponseCommand : Command
+    {
+        public byte Lc { get; set; }
+
+        public byte[] Data { get; set; }
+
+        public byte Le { get; set; }
+
+        public override void ParseData(Span<byte> apdu)
+        {
+            base.ParseData(apdu);
+
+            Lc = apdu[4];
+
+            Data = apdu.Slice(5, Convert.ToInt32(Lc)).ToArray();
+
+            if (apdu.Length > Convert.ToInt32(Lc) + 5)
+            {
+                int position = apdu.Length - 1;
+
+                Le = apdu[position];
+            }
+        }
+
+        public override byte[] ToByteArray(SCardProtocol protocol)
+        {
+            List<byte> data = new List<byte>();
+
+            data.Add(CLA);
+            data.Add(INS);
+            data.Add(P1);
+            data.Add(P2);
+            data.Add(Lc);
+            data.AddRange(Data);
+            // Le is always added regardless of protocol, as 0 when none was parsed.
+            data.Add(Le);
+
+            return data.ToArray();
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using Tacho.CardReader.Shared;
+using Tacho.CardReader.Shared.Interfaces;
+
+namespace Tacho.CardReader.Lisle
+{
+    /// <summary>
+    /// Lists Lisle readers by port name and creates their contexts.
+    /// </summary>
+    public class LisleReaderContextFactory : IReaderContextFactory
+    {
+        private readonly CardRegistry _cardRegistry;
+        private readonly PnpDeviceFinder _deviceFinder = new PnpDeviceFinder();
+
+        public LisleReaderContextFactory(CardRegistry cardRegistry)
+        {
+            _cardRegistry = cardRegistry;
+        }
+
+        /// <summary>
+        /// Builds a context for the given reader name, sharing this factory's card registry.
+        /// </summary>
+        public IReaderContext GetReaderContext(string reader)
+        {
+            return new LisleReaderContext(reader, _cardRegistry);
+        }
+        
+        public IEnumerable<string> GetReaders()
+        {
+            try
+            {
+                // The C# literal holds a doubled backslash, which WQL reads as one literal
+                // backslash in the LIKE pattern.
+                return _deviceFinder.FindPnpDevices(new[] {"FTDIBUS\\\\VID_0403+PID_6015"});            
+            }
+            catch {}
+            
+            // if anything goes wrong, Lisle reader detection should never break the entire testing setup
+            return new[] { string.Empty };
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Jalterex.Tacho.CardReader.UI
+{
+    public enum CompanyStatus
+    {
+        Unknown,
+        Detected
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Tacho.CardReader.Remoting.Cryptography
+{
+    public interface IKeyStorage
+    {
+        byte[] GetKey(Guid identity);
+    }
+}

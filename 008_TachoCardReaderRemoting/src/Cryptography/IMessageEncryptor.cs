@@ -1,0 +1,7 @@
+namespace Tacho.CardReader.Remoting.Cryptography
+{
+    public interface IMessageEncryptor
+    {
+        byte[] TryEncrypt(Message message);
+    }
+}
