@@ -3,6 +3,15 @@ using System;
 namespace Tacho.CardReader.Shared.Annotations
 {
     /// <summary>
+    /// Marker only: the element is never null. Nothing checks it at run time.
+    /// </summary>
+    [AttributeUsage(
+        AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+        AttributeTargets.Delegate | AttributeTargets.Field | AttributeTargets.Event |
+        AttributeTargets.Class | AttributeTargets.Interface | AttributeTargets.GenericParameter)]
+    public sealed class NotNullAttribute : Attribute { }
+
+    /// <summary>
     /// Marker only: states that elements of a collection or task result are not null. Nothing
     /// checks it at run time.
     /// </summary>

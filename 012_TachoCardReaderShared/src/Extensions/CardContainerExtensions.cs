@@ -1,4 +1,4 @@
-using Tacho.CardReader.Shared.Packets;
+using Tacho.CardReader.Remoting.Protocol;
 
 namespace Tacho.CardReader.Shared.Extensions
 {

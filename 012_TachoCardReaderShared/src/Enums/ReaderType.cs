@@ -1,0 +1,7 @@
+namespace Tacho.CardReader.Shared.Enums
+{
+    public enum ReaderType
+    {
+        SmartCard
+    }
+}
