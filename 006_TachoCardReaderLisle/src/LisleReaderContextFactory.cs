@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Tacho.CardReader.Shared;
 using Tacho.CardReader.Shared.Interfaces;
 
@@ -31,7 +32,8 @@ namespace Tacho.CardReader.Lisle
             {
                 // The C# literal holds a doubled backslash, which WQL reads as one literal
                 // backslash in the LIKE pattern.
-                return _deviceFinder.FindPnpDevices(new[] {"FTDIBUS\\\\VID_0403+PID_6015"});            
+                // ToList runs the lazy search here, so its failures (WMI is Windows-only) are caught.
+                return _deviceFinder.FindPnpDevices(new[] {"FTDIBUS\\\\VID_0403+PID_6015"}).ToList();            
             }
             catch {}
             

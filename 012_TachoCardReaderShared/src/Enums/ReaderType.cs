@@ -2,6 +2,7 @@ namespace Tacho.CardReader.Shared.Enums
 {
     public enum ReaderType
     {
-        SmartCard
+        SmartCard,
+        Lisle
     }
 }
