@@ -169,8 +169,8 @@ namespace Jalterex.Remoting.MessageQueue
                 // The length read here sizes the allocation directly, so a negative value throws
                 // and ends up in the caller's catch.
                 var payloadLength = binaryReader.ReadInt32();
-                var payloadBuffer = new byte[payloadLength];
-                if (binaryReader.Read(payloadBuffer, 0, payloadBuffer.Length) != payloadLength)
+                var payloadBuffer = binaryReader.ReadBytes(payloadLength);
+                if (payloadBuffer.Length != payloadLength)
                 {
                     return null;
                 }
