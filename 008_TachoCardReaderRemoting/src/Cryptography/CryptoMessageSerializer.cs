@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 
 namespace Tacho.CardReader.Remoting.Cryptography
 {
-    sealed class CryptoMessageSerializer : IMessageSerializer
+    public sealed class CryptoMessageSerializer : IMessageSerializer
     {
         readonly IMessageDecryptor _decryptor;
         readonly IMessageEncryptor _encryptor;

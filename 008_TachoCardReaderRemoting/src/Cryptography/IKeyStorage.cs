@@ -2,8 +2,8 @@ using System;
 
 namespace Tacho.CardReader.Remoting.Cryptography
 {
-    public interface IKeyStorage
+    public interface IKeyStorage : Jalterex.Remoting.MessageQueue.IKeyStorage
     {
-        byte[] GetKey(Guid identity);
+        new byte[] GetKey(Guid identity);
     }
 }

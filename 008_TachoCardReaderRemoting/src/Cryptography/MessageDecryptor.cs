@@ -150,9 +150,9 @@ namespace Tacho.CardReader.Remoting.Cryptography
                 dateTime = new DateTime(ticks, DateTimeKind.Utc);
 
                 int dataLength = reader.ReadInt32();
-                byte[] messageData = new byte[dataLength];
+                byte[] messageData = reader.ReadBytes(dataLength);
 
-                if (reader.Read(messageData, 0, messageData.Length) != dataLength)
+                if (messageData.Length != dataLength)
                 {
                     return null;
                 }

@@ -1,0 +1,19 @@
+using System;
+
+namespace Tacho.CardReader.Remoting.Cryptography
+{
+    /// <summary>
+    /// One key for every identity.
+    /// </summary>
+    public sealed class SingleKeyStorage : IKeyStorage
+    {
+        readonly byte[] _key;
+
+        public SingleKeyStorage(byte[] key)
+        {
+            _key = key ?? throw new ArgumentNullException(nameof(key));
+        }
+
+        public byte[] GetKey(Guid identity) => _key;
+    }
+}
