@@ -1,6 +1,7 @@
 using AutoMapper;
 using Monitor.Models;
 using Tacho.CardReader.Shared;
+using CardModel = Monitor.Models.CardModel;
 
 namespace Monitor.Providers
 {

@@ -6,6 +6,7 @@ using AutoMapper;
 using Microsoft.AspNetCore.SignalR.Client;
 using Monitor.Models;
 using Tacho.CardReader.Shared;
+using CardModel = Monitor.Models.CardModel;
 
 namespace Monitor.Services
 {
