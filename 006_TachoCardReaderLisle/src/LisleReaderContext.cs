@@ -27,7 +27,7 @@ namespace Tacho.CardReader.Lisle
         private static readonly ILogger Log = LogManager.GetCurrentClassLogger();
 
         private const int BaudRate = 115200;
-        private const int ReplyTimeout = 500;
+        private const int ReplyTimeout = 1000;
 
         private readonly CardRegistry _cardRegistry;
         private readonly Timer _timer;
