@@ -1,7 +1,5 @@
 namespace Jalterex.Tacho.CardReader.UI
 {
-    using NotificationService = Jalterex.Tacho.CardReader.UI.NotificationService;
-    using StatusChangeDetectionService = Jalterex.Tacho.CardReader.UI.StatusChangeDetectionService;
     using System.Windows;
 
     public partial class App
