@@ -145,7 +145,7 @@ namespace Jalterex.Tacho.CardReader
         {
             var atr = _readerManager.Connect(connect.CompanyId, connect.Imei);
 
-            // A null answer-to-reset means the connect failed and is reported as NoData; status is
+            // A null answer-to-reset means the connect failed and is reported as NoCard; status is
             // refreshed only on success.
             if (atr != null)
             {
@@ -159,7 +159,7 @@ namespace Jalterex.Tacho.CardReader
                     CompanyId = connect.CompanyId,
                     Imei = connect.Imei,
                     Atr = atr,
-                    Error = atr != null ? Protocol.ConnectError.Ok : Protocol.ConnectError.NoData
+                    Error = atr != null ? Protocol.ConnectError.Success : Protocol.ConnectError.NoCard
                 });
         }
 
@@ -181,7 +181,7 @@ namespace Jalterex.Tacho.CardReader
                     Imei = transmit.Imei,
                     Request = transmit.Apdu,
                     Response = response,
-                    Error = response != null ? Protocol.TransmitError.Ok : Protocol.TransmitError.Unknown
+                    Error = response != null ? Protocol.TransmitError.Success : Protocol.TransmitError.Unknown
                 });
         }
 

@@ -115,7 +115,7 @@ namespace Jalterex.Tacho.CardReader
         private void OnConnect(Guid identity, Connect connect)
         {
             // A null ATR means no reader offered a card for this company and IMEI; it is reported
-            // to the caller as a timeout.
+            // to the caller as NoCard.
             byte[] atr = _readerManager.Connect(connect.CompanyId, connect.Imei);
             if (atr != null)
                 StatusChanged();
@@ -125,14 +125,14 @@ namespace Jalterex.Tacho.CardReader
                 CompanyId = connect.CompanyId,
                 Imei = connect.Imei,
                 Atr = atr,
-                Error = atr != null ? ConnectError.None : ConnectError.Timeout,
+                Error = atr != null ? ConnectError.Success : ConnectError.NoCard,
             });
         }
 
         private void OnTransmit(Guid identity, Transmit transmit)
         {
-            // A null response means this IMEI holds no card for the company, reported as not
-            // connected.
+            // A null response means this IMEI holds no card for the company, reported as
+            // Unknown.
             byte[] response = _readerManager.Transfer(transmit.CompanyId, transmit.Imei, transmit.Apdu);
             if (response != null)
                 StatusChanged();
@@ -143,7 +143,7 @@ namespace Jalterex.Tacho.CardReader
                 Imei = transmit.Imei,
                 Request = transmit.Apdu,
                 Response = response,
-                Error = response != null ? TransmitError.None : TransmitError.NotConnected,
+                Error = response != null ? TransmitError.Success : TransmitError.Unknown,
             });
         }
 

@@ -52,8 +52,8 @@ namespace Jalterex.Tacho.CardReader.Models
                 // A reader with no card yields a default state entry rather than being skipped, so
                 // the list length always equals the reader count.
                 return card == null
-                    ? default(ReaderState)
-                    : new ReaderState(x.Name, isConnected: true, card.Id, card.CompanyId, card.Imei);
+                    ? ReaderState.Create(x.Name, null)
+                    : ReaderState.Create(x.Name, card);
             });
         }
 

@@ -1,4 +1,6 @@
-namespace Jalterex.Tacho.CardReader.Models
+using Jalterex.Tacho.CardReader.Models;
+
+namespace CardReader.Shared
 {
     /// <summary>
     /// Immutable snapshot of one reader; an empty reader has no identifier, company -1 and IMEI 0.
