@@ -22,7 +22,7 @@ namespace Jalterex.Tacho.CardReader.Config
         /// Reads remoting settings once; singleton scope means a bad configuration fails on first
         /// resolution.
         /// </summary>
-        private static IRemotingServer CreateRemotingServer(IContext context)
+        internal static IRemotingServer CreateRemotingServer(IContext context)
         {
             var settings = ConfigurationManager.AppSettings;
             var identity = settings.GetGuid("remoting:identity");
