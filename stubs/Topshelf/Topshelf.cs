@@ -45,6 +45,9 @@ namespace Topshelf
 
         internal NinjectModule Module { get; set; }
 
+        /// <summary>The provider built from the module; disposing it disposes its singletons, as a kernel does.</summary>
+        internal IDisposable Kernel { get; set; }
+
         public void RunAsLocalSystem() { }
 
         public void SetDescription(string description) { }
@@ -101,6 +104,18 @@ namespace Topshelf
 
         internal TopshelfExitCode Run(LogWriter log)
         {
+            try
+            {
+                return RunService(log);
+            }
+            finally
+            {
+                Host.Kernel?.Dispose();
+            }
+        }
+
+        private TopshelfExitCode RunService(LogWriter log)
+        {
             var service = Factory?.Invoke() ?? throw new InvalidOperationException("No service factory was configured.");
             var stopping = new ManualResetEventSlim();
             void Stop(PosixSignalContext context)
@@ -140,7 +155,9 @@ namespace Topshelf.Ninject
             configurator.Factory = () =>
             {
                 var module = configurator.Host.Module ?? throw new InvalidOperationException("UseNinject was not called.");
-                return module.Build().GetRequiredService<T>();
+                var kernel = module.Build();
+                configurator.Host.Kernel = kernel as IDisposable;
+                return kernel.GetRequiredService<T>();
             };
         }
     }
