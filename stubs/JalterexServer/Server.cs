@@ -16,8 +16,8 @@ namespace JalterexServer
     {
         public const string DefaultEndpoint = "tcp://127.0.0.1:5556";
 
-        /// <summary>The remoting:key of the service's App.config.</summary>
-        public const string DefaultKey = "YHJWLAtxx5SqKfXt7oLwYWjXsqK1pXpXJDcbzkfhIUQ=";
+        /// <summary>The remoting:key of the service's and the UI's App.config.</summary>
+        public const string DefaultKey = "p0npgnNWJOodtc6rdIjyZdc+jwbFomJwvhcuhc8rUtw=";
 
         public const string Usage =
             "company <card id hex> <company> | connect <company> <imei> | transmit <company> <imei> <apdu hex> | release <company> <imei>";
