@@ -1,7 +1,7 @@
 using System;
 using DotNetty.Buffers;
 using DotNetty.Transport.Channels;
-using Tacho.CardReader.Crypt;
+using Tacho.CardReader.Remoting.Cryptography;
 using Tacho.CardReader.Shared;
 
 namespace Tacho.CardReader.Client

@@ -5,8 +5,8 @@ using DotNetty.Buffers;
 using DotNetty.Codecs;
 using DotNetty.Transport.Channels;
 using NLog;
-using Tacho.CardReader.Crypt;
-using Tacho.CardReader.Shared.Packets;
+using Tacho.CardReader.Remoting.Cryptography;
+using Tacho.CardReader.Remoting.Protocol;
 
 namespace Tacho.CardReader.Client
 {

@@ -2,8 +2,9 @@ using System;
 using DotNetty.Buffers;
 using DotNetty.Codecs;
 using DotNetty.Transport.Channels;
-using Tacho.CardReader.Crypt;
-using Tacho.CardReader.Shared.Packets;
+using Tacho.CardReader.Remoting;
+using Tacho.CardReader.Remoting.Cryptography;
+using Tacho.CardReader.Remoting.Protocol;
 
 namespace Tacho.CardReader.Client
 {

@@ -2,7 +2,7 @@ using System;
 using DotNetty.Transport.Channels;
 using NLog;
 using Tacho.CardReader.Shared;
-using Tacho.CardReader.Shared.Packets;
+using Tacho.CardReader.Remoting.Protocol;
 
 namespace Tacho.CardReader.Client
 {
@@ -62,11 +62,11 @@ namespace Tacho.CardReader.Client
         {
             if (!_cardRegistry.TryConnect(connect.CompanyId, connect.Imei))
             {
-                // A failed TryConnect is answered with WrongImei, echoing the company and IMEI,
+                // A failed TryConnect is answered with NoCard, echoing the company and IMEI,
                 // and the observer is not notified.
                 ctx.WriteAndFlushAsync(new Connected
                 {
-                    Error = ConnectError.WrongImei,
+                    Error = ConnectError.NoCard,
                     CompanyId = connect.CompanyId,
                     Imei = connect.Imei
                 });

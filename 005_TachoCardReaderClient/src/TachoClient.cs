@@ -12,9 +12,9 @@ using DotNetty.Transport.Channels.Sockets;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using NLog.Extensions.Logging;
-using Tacho.CardReader.Crypt;
+using Tacho.CardReader.Remoting.Cryptography;
 using Tacho.CardReader.Shared;
-using Tacho.CardReader.Shared.Packets;
+using Tacho.CardReader.Remoting.Protocol;
 
 namespace Tacho.CardReader.Client
 {

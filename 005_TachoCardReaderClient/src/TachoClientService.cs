@@ -9,7 +9,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Tacho.CardReader.Shared;
 using Tacho.CardReader.Shared.Extensions;
-using Tacho.CardReader.Shared.Packets;
+using Tacho.CardReader.Remoting.Protocol;
 using Timer = System.Timers.Timer;
 
 namespace Tacho.CardReader.Client

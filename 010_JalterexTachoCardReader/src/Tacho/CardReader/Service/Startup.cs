@@ -28,6 +28,9 @@ namespace Tacho.CardReader.Service
             services.AddSingleton<ReaderPacketObserver>();
             services.AddSingleton<CommandObserver>();
             services.AddSingleton<PnpDeviceFinder>();
+            // The client and the reader discovery run for the host's lifetime.
+            services.AddHostedService(provider => provider.GetRequiredService<TachoClientService>());
+            services.AddHostedService(provider => provider.GetRequiredService<CardReader>());
             // Both factories stay registered: injecting IEnumerable<IReaderContextFactory> yields
             // each, while a single IReaderContextFactory resolves only the last one registered.
             services.AddTransient<IReaderContextFactory, PcscReaderContextFactory>();
@@ -39,6 +42,8 @@ namespace Tacho.CardReader.Service
         {
             // UseRouting must run before UseEndpoints so the hub route can be matched.
             app.UseRouting();
+            // Created here, so it listens to the server's reader commands from the start.
+            app.ApplicationServices.GetRequiredService<ReaderPacketObserver>();
 
             app.UseEndpoints(routes =>
             {
