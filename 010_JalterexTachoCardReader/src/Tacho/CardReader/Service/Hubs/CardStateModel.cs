@@ -1,6 +1,7 @@
 using System;
+using Tacho.CardReader.Shared;
 
-namespace Tacho.CardReader.Shared
+namespace Tacho.CardReader.Service.Hubs
 {
     /// <summary>
     /// A card as the service's monitor hub reports it (OnGetCards, OnCardStateChanged, OnCardRemoved):
