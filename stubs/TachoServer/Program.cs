@@ -15,7 +15,7 @@ namespace TachoServer
         private static async Task Main(string[] args)
         {
             var port = args.Length > 0 ? int.Parse(args[0]) : 5390;
-            using var server = new TachoServer(Convert.FromBase64String(Environment.GetEnvironmentVariable("Key") ?? string.Empty));
+            using var server = new RemoteServer(Convert.FromBase64String(Environment.GetEnvironmentVariable("Key") ?? string.Empty));
             await server.StartAsync(port);
             Console.WriteLine(Usage);
             string line;

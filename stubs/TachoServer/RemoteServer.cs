@@ -17,7 +17,7 @@ using Tacho.CardReader.Remoting.Protocol;
 
 namespace TachoServer
 {
-    public sealed class TachoServer : IDisposable
+    public sealed class RemoteServer : IDisposable
     {
         private const long Prefix0 = 0x54454C544F4E494B;
         private const long Prefix1 = 0x4100000000000000;
@@ -32,7 +32,7 @@ namespace TachoServer
         /// <summary>
         /// The key is the one the service has (its setting Key): one key for every identity.
         /// </summary>
-        public TachoServer(byte[] key)
+        public RemoteServer(byte[] key)
         {
             _serializer = new CryptoMessageSerializer(_identity, new SingleKeyStorage(key));
         }
@@ -78,10 +78,10 @@ namespace TachoServer
         /// </summary>
         private sealed class Session : ByteToMessageDecoder
         {
-            private readonly TachoServer _server;
+            private readonly RemoteServer _server;
             private Guid? _peer;
 
-            public Session(TachoServer server)
+            public Session(RemoteServer server)
             {
                 _server = server;
             }
