@@ -91,6 +91,8 @@ namespace Tacho.CardReader.Pcsc
                     // A failed read of the identity files leaves no card id set but still starts
                     // polling, so a later tick can retry.
                     await this.ReadDataFromCard().ConfigureAwait(false);
+                    // The reader connected to a card, so a removal before the first tick is seen too.
+                    this.IsInserted = true;
                     this._timer.Start();
                     return this.ConnectionId;
                 }
