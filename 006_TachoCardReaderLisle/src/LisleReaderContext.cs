@@ -159,6 +159,15 @@ namespace Tacho.CardReader.Lisle
             return this.Send(InstructionCode.Transmit, address, apdu);
         }
 
+        /// <summary>
+        /// Resets the card at the address; the reader's answer, empty when there is no card or the
+        /// reply fails.
+        /// </summary>
+        public Task<byte[]> Reset(byte address)
+        {
+            return this.Send(InstructionCode.Reset, address, Array.Empty<byte>());
+        }
+
         public void Dispose()
         {
             this.Dispose(true);
