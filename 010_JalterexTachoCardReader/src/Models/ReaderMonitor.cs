@@ -128,9 +128,15 @@ namespace Jalterex.Tacho.CardReader.Models
         /// None to current.
         /// </summary>
         public static IObservable<StateChange> ReaderStates { get; } =
-            Observable
+            ToStateChanges(Observable
             .Timer(TimeSpan.Zero, TimeSpan.FromSeconds(1), NewThreadScheduler.Default)
-            .Select(x => GetReaderStates())
+            .Select(x => GetReaderStates()));
+
+        /// <summary>
+        /// Turns snapshots of the reader states (null: no readers) into the transitions above.
+        /// </summary>
+        public static IObservable<StateChange> ToStateChanges(IObservable<IReadOnlyDictionary<string, State>> snapshots) =>
+            snapshots
             .DistinctUntilChanged()
             .Scan(BuildStates)
             .Where(x => x != null)
