@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Configuration;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -13,6 +14,7 @@ using Jalterex.Tacho.CardReader;
 using Jalterex.Tacho.CardReader.Config;
 using Jalterex.Tacho.CardReader.Hosting;
 using JalterexServer;
+using Lisle.Reader.Core;
 using Tacho.CardReader.Remoting;
 using Tacho.CardReader.Remoting.Protocol;
 using Topshelf;
@@ -152,6 +154,57 @@ namespace Tests.Jalterex
                 ui.Stop();
                 card.Cancel();
                 await inserted;
+            }
+        }
+
+        [Fact]
+        public async Task LisleModuleReadsTheSlotsCardAndAnswersTheServer()
+        {
+            var dir = Directory.CreateTempSubdirectory("lisle").FullName;
+            string port = Path.Combine(dir, "a"), device = Path.Combine(dir, "b"), serverEndpoint = FreeEndpoint();
+            using var socat = Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={device}");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(port) && File.Exists(device), Wait));
+            var settings = ConfigurationManager.AppSettings;
+            settings["server-endpoint"] = serverEndpoint;
+            settings["service-endpoint"] = FreeEndpoint();
+            settings["remoting:identity"] = Guid.NewGuid().ToString();
+            settings["remoting:key"] = Server.DefaultKey;
+
+            using var server = new Server(serverEndpoint);
+            var packets = Collect(server.Packets);
+            using var stop = new CancellationTokenSource();
+            var lisle = LisleReader.Reader.Run(device, Icc, Ic, stop.Token);
+            var previous = ReaderService.Default;
+            var provider = (ServiceProvider)new LisleServicesConfigModule(port).Build();
+            var host = provider.GetRequiredService<IServerHost>();
+            try
+            {
+                Assert.True(host.Start());
+                Next<Status>(packets, x => x.Entries.Any(e => e.Reader == port + ":1" && e.Identifier?.SequenceEqual(Id) == true));
+                server.Send(Server.Parse("company " + CardId + " 7"));
+                Next<Status>(packets, x => x.Entries.Any(e => e.CompanyId == 7));
+                server.Send(Server.Parse("connect 7 " + Imei));
+                Assert.Equal(VirtualCard.Card.Atr, Next<Connected>(packets).Atr);
+                server.Send(Server.Parse("transmit 7 " + Imei + " 00 A4 02 0C 02 00 05"));
+                server.Send(Server.Parse("transmit 7 " + Imei + " 00 B0 00 00 08"));
+                Assert.Equal(new byte[] { 0x90, 0 }, Next<TransmitResponse>(packets).Response);
+                Assert.Equal(Ic.Concat(new byte[] { 0x90, 0 }), Next<TransmitResponse>(packets).Response);
+
+                // Release resets the card, which leaves no file selected.
+                server.Send(Server.Parse("release 7 " + Imei));
+                server.Send(Server.Parse("connect 7 " + Imei));
+                server.Send(Server.Parse("transmit 7 " + Imei + " 00 B0 00 00 08"));
+                Assert.Equal(new byte[] { 0x69, 0x86 }, Next<TransmitResponse>(packets).Response);
+            }
+            finally
+            {
+                host.Stop();
+                provider.Dispose();
+                ReaderService.Default = previous;
+                stop.Cancel();
+                await lisle;
+                socat.Kill();
+                Directory.Delete(dir, true);
             }
         }
     }
