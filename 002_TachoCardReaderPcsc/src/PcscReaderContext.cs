@@ -74,11 +74,12 @@ namespace Tacho.CardReader.Pcsc
             this._cancellationToken = stoppingToken;
             return Task.Run(async () =>
             {
+                ISCardContext context = null;
                 try
                 {
                     // The established context is not disposed here because the reader connection
                     // made from it stays in use after this method returns.
-                    var context = ContextFactory.Instance.Establish(SCardScope.System);
+                    context = ContextFactory.Instance.Establish(SCardScope.System);
                     this._reader = context.ConnectReader(this.DevicePort, SCardShareMode.Shared, SCardProtocol.Any);
                     Log.Trace($"Connect() -> Opening connection {this.ConnectionId} using protocol [{this._reader.Protocol}]");
                     this._cardRegistry.RegisterCardSlot(this.ConnectionId, new CardModel
@@ -98,11 +99,14 @@ namespace Tacho.CardReader.Pcsc
                 }
                 catch (RemovedCardException)
                 {
+                    // A failed connect gives its context back: pcscd holds only a few for all its clients.
+                    context?.Dispose();
                     this.IsInserted = false;
                     return Guid.Empty;
                 }
                 catch (Exception ex)
                 {
+                    context?.Dispose();
                     Log.Error(ex, ex.Message);
                     return Guid.Empty;
                 }

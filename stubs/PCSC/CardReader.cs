@@ -1,13 +1,16 @@
 // Stand-in for the PCSC package (not served): ICardReader over an SCardReader, its result codes turned into exceptions.
+// The reader is what its caller keeps of the context it was connected from, so disposing it releases that context too.
 namespace PCSC
 {
     internal sealed class CardReader : ICardReader
     {
         private readonly SCardReader _reader;
+        private readonly SCardContext _context;
 
-        internal CardReader(SCardReader reader)
+        internal CardReader(SCardReader reader, SCardContext context)
         {
             this._reader = reader;
+            this._context = context;
         }
 
         public string Name => this._reader.ReaderName;
@@ -48,6 +51,7 @@ namespace PCSC
         public void Dispose()
         {
             this._reader.Dispose();
+            this._context.Dispose();
         }
     }
 }

@@ -94,7 +94,7 @@ namespace PCSC
         {
             var reader = new SCardReader(this);
             Native.Check(reader.Connect(readerName, mode, preferredProtocols));
-            return new CardReader(reader);
+            return new CardReader(reader, this);
         }
 
         public void Dispose()

@@ -69,7 +69,10 @@ namespace Tests.Jalterex
             using var server = new Server();
             var packets = Collect(server.Packets);
             var dotnet = Environment.ProcessPath.EndsWith("dotnet") ? Environment.ProcessPath : "dotnet";
-            var start = new ProcessStartInfo(dotnet, "Jalterex.Tacho.CardReader.Service.dll") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory };
+            // The program runs from its own build output, which holds its App.config and its dependencies.
+            var output011 = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../..", "../011_JalterexTachoCardReader/bin",
+                Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))), "net10.0"));
+            var start = new ProcessStartInfo(dotnet, "Jalterex.Tacho.CardReader.Service.dll") { RedirectStandardOutput = true, WorkingDirectory = output011 };
             using var service = Process.Start(start);
             var output = service.StandardOutput.ReadToEndAsync();
             try
