@@ -144,8 +144,8 @@ namespace Tacho.CardReader.Shared
                 container.Card.Imei = 0;
                 container.Card.ModifiedAt = DateTime.UtcNow;
             }
-            OnCardReleaseImei?.Invoke(this, container);
             StateChanged();
+            OnCardReleaseImei?.Invoke(this, container);
         }
 
         private static bool HasCard(CardContainer c)

@@ -9,7 +9,6 @@ namespace PCSC
         Unset = 0x0000,
         T0 = 0x0001,
         T1 = 0x0002,
-        Raw = 0x0004,
         Any = T0 | T1
     }
 }

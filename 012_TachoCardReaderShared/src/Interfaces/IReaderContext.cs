@@ -10,7 +10,6 @@ namespace Tacho.CardReader.Shared.Interfaces
     /// </summary>
     public interface IReaderContext : IDisposable
     {
-        string DevicePort { get; }
         bool IsOpen { get; }
         Guid ConnectionId { get; }
         Task<Guid> Connect(CancellationToken stoppingToken);

@@ -24,6 +24,8 @@ namespace Tacho.CardReader.Service
         private static readonly TimeSpan RetryInterval = TimeSpan.FromSeconds(5);
 
         private readonly ConcurrentDictionary<string, IReaderContext> _contexts = new ConcurrentDictionary<string, IReaderContext>();
+        private readonly ConcurrentDictionary<string, IReaderContext> _unconnected = new ConcurrentDictionary<string, IReaderContext>();
+        private readonly CardRegistry _cardRegistry;
         private readonly IEnumerable<IReaderContextFactory> _factories;
         private readonly IHubContext<CardReportHub> _hubContext;
         private readonly ILogger<CardReader> _logger;
@@ -35,6 +37,7 @@ namespace Tacho.CardReader.Service
             _factories = factories;
             _hubContext = hubContext;
             _logger = logger;
+            _cardRegistry = cardRegistry;
             cardRegistry.OnStateChanged += CardRegistry_OnStateChanged;
         }
 
@@ -84,10 +87,12 @@ namespace Tacho.CardReader.Service
                     context.Dispose();
                 }
 
-                context = factory.GetReaderContext(reader);
+                // A context whose connect failed is tried again, not replaced by a new one each round.
+                if (!_unconnected.TryRemove(reader, out context))
+                    context = factory.GetReaderContext(reader);
                 if (await context.Connect(stoppingToken) == Guid.Empty)
                 {
-                    context.Dispose();
+                    _unconnected[reader] = context;
                     return;
                 }
 
@@ -106,9 +111,10 @@ namespace Tacho.CardReader.Service
         /// </summary>
         private void CardRegistry_OnStateChanged(object sender, IEnumerable<CardContainer> cards)
         {
-            var current = cards.Where(c => !string.IsNullOrEmpty(c.Card.Id)).Select(c => CardReportHub.ToStateModel(c.Card)).ToList();
             lock (_reported)
             {
+                // The registry's cards now, not the event's list: events from several threads may come out of order.
+                var current = _cardRegistry.GetCardListWithId().Select(c => CardReportHub.ToStateModel(c.Card)).ToList();
                 foreach (var removed in _reported.Values.Where(r => current.All(c => c.Guid != r.Guid)).ToList())
                 {
                     _reported.Remove(removed.Guid);
@@ -132,6 +138,8 @@ namespace Tacho.CardReader.Service
                 context.Dispose();
             }
             _contexts.Clear();
+            foreach (var context in _unconnected.Values)
+                context.Dispose();
         }
     }
 }
