@@ -7,10 +7,9 @@ using Ninject.Activation;
 
 namespace Ninject.Activation
 {
-    /// <summary>What a ToMethod factory is given: the provider that resolves the other bindings.</summary>
+    /// <summary>What a ToMethod factory is given.</summary>
     public interface IContext
     {
-        IServiceProvider Kernel { get; }
     }
 }
 
@@ -30,7 +29,7 @@ namespace Ninject.Syntax
 
         public BindingSyntax<T> ToMethod(Func<IContext, T> method)
         {
-            Factory = provider => method(new Context(provider));
+            Factory = provider => method(new Context());
             return this;
         }
 
@@ -38,13 +37,10 @@ namespace Ninject.Syntax
 
         internal ServiceDescriptor ToDescriptor() => Factory != null
             ? new ServiceDescriptor(typeof(T), Factory, Lifetime)
-            : new ServiceDescriptor(typeof(T), Implementation ?? typeof(T), Lifetime);
+            : new ServiceDescriptor(typeof(T), Implementation, Lifetime);
 
         private sealed class Context : IContext
         {
-            public Context(IServiceProvider kernel) => Kernel = kernel;
-
-            public IServiceProvider Kernel { get; }
         }
     }
 }

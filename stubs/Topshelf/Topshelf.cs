@@ -20,16 +20,16 @@ namespace Topshelf
     {
         public static TopshelfExitCode Run(Action<HostConfigurator> configure)
         {
-            var log = HostLogger.Get("Topshelf");
             try
             {
                 var host = new HostConfigurator();
                 configure(host);
-                return host.Run(log);
+                return host.Run();
             }
             catch (Exception e)
             {
-                log.Error("The service host failed: " + e.Message, e);
+                // Taken here, so the log is the one the configurator chose.
+                HostLogger.Get("Topshelf").Error("The service host failed: " + e.Message, e);
                 return TopshelfExitCode.AbnormalExit;
             }
             finally
@@ -69,7 +69,7 @@ namespace Topshelf
             _run = () => service.Run(HostLogger.Get(typeof(T).Name));
         }
 
-        internal TopshelfExitCode Run(LogWriter log)
+        internal TopshelfExitCode Run()
         {
             if (_run == null)
             {
@@ -137,7 +137,6 @@ namespace Topshelf
                 stopping.Wait();
                 log.Info("Stopping " + typeof(T).Name);
                 var stopped = _stop(service);
-                (service as IDisposable)?.Dispose();
                 return stopped ? TopshelfExitCode.Ok : TopshelfExitCode.AbnormalExit;
             }
         }

@@ -26,7 +26,6 @@ namespace ZeroMQ
     /// </summary>
     public enum RouterMandatory
     {
-        Drop = 0,
-        Report = 1
+        Drop = 0
     }
 }

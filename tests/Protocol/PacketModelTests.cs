@@ -30,6 +30,8 @@ namespace Tests
                 Assert.IsType(packet.GetType(), copy);
                 Assert.Equal(packet.ToString(), copy.ToString());
             }
+            // Status.Entry's text leaves IsInserted out.
+            Assert.True(((Status)PacketModel.Deserialize(PacketModel.Serialize(packets[6]))).Entries[0].IsInserted);
             // Zero values go on the wire: Connect (tag 1) holds CompanyId 0 and Imei 0.
             Assert.Equal("0A0408001000", Convert.ToHexString(PacketModel.Serialize(new Connect())));
         }

@@ -11,7 +11,7 @@ namespace Tacho.CardReader.Remoting.Cryptography
 
         public SingleKeyStorage(byte[] key)
         {
-            _key = key ?? throw new ArgumentNullException(nameof(key));
+            _key = key;
         }
 
         public byte[] GetKey(Guid identity) => _key;
