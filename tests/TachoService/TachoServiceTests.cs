@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Tacho.CardReader.Remoting.Protocol;
 using Tacho.CardReader.Service;
-using Tacho.CardReader.Service.Hubs;
+using Tacho.CardReader.Shared;
 using TachoServer;
 using Card = VirtualCard.Card;
 using Xunit;

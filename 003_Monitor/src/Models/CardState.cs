@@ -1,8 +1,8 @@
 namespace Monitor.Models
 {
     /// <summary>
-    /// The service's card state as the hub sends it (a number), so the order is that of
-    /// Tacho.CardReader.Shared.CardState.
+    /// The service's card state in the Monitor's models: MapperProvider maps
+    /// Tacho.CardReader.Shared.CardState onto it, member for member.
     /// </summary>
     public enum CardState
     {
