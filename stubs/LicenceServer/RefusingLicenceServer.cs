@@ -8,6 +8,7 @@ namespace LicenceServer
     public sealed class RefusingLicenceServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
+        private volatile bool _closing;
 
         /// <summary>
         /// Starts listening on the prefix (for example http://127.0.0.1:5380/) at once.
@@ -31,14 +32,15 @@ namespace LicenceServer
                     context.Response.Close();
                 }
             }
-            catch (Exception) when (!_listener.IsListening)
+            catch (Exception) when (_closing)
             {
-                // Dispose stopped the listener.
+                // Dispose stopped the listener; IsListening may still be true while it closes.
             }
         }
 
         public void Dispose()
         {
+            _closing = true;
             _listener.Close();
         }
     }
