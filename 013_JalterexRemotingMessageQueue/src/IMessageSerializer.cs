@@ -4,7 +4,10 @@ namespace Jalterex.Remoting.MessageQueue
 {
     public interface IMessageSerializer
     {
-        [NotNull]
+        /// <summary>
+        /// Returns null when the message cannot be encrypted, e.g. when its peer has no key.
+        /// </summary>
+        [CanBeNull]
         ZMessage Serialize([NotNull]Message message);
 
         /// <summary>

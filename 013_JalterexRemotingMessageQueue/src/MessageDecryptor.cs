@@ -104,12 +104,14 @@ namespace Jalterex.Remoting.MessageQueue
 
             var symmetric = Algorithm;
             var iv = ReadFrame(ivFrame);
-            var decoder = symmetric.CreateDecryptor(key, iv);
+            ICryptoTransform decoder = null;
             var contentSegment = new ArraySegment<byte>();
             var signatureSegment = new ArraySegment<byte>();
 
             try
             {
+                // An IV of the wrong length throws here, inside the try, so it gives null too.
+                decoder = symmetric.CreateDecryptor(key, iv);
                 contentSegment = ReadToBuffer(contentFrame);
                 signatureSegment = ReadToBuffer(signatureFrame);
                 // The signature is checked over the ciphertext before any decryption.
@@ -135,7 +137,10 @@ namespace Jalterex.Remoting.MessageQueue
                 // array, which Return ignores.
                 _arrayPool.Return(contentSegment);
                 _arrayPool.Return(signatureSegment);
-                decoder.Dispose();
+                if (decoder != null)
+                {
+                    decoder.Dispose();
+                }
             }
         }
 

@@ -22,8 +22,8 @@ namespace Jalterex.Remoting.MessageQueue
         }
 
         /// <summary>
-        /// Compares element by element and returns at the first difference; differing lengths are
-        /// never equal.
+        /// Compares every element whatever it finds, so the time taken does not tell where the first
+        /// difference lies; differing lengths are never equal.
         /// </summary>
         private static bool AreEqual(IReadOnlyList<byte> array1, IReadOnlyList<byte> array2)
         {
@@ -43,16 +43,14 @@ namespace Jalterex.Remoting.MessageQueue
             }
 
             // i counts down the remaining elements while j walks forward, so both stop after Count
-            // steps.
+            // steps; the differences are gathered rather than returned at the first one.
+            var difference = 0;
             for (int i = array1.Count, j = 0; 0 < i--; j++)
             {
-                if (array1[j] != array2[j])
-                {
-                    return false;
-                }
+                difference |= array1[j] ^ array2[j];
             }
 
-            return true;
+            return difference == 0;
         }
     }
 }

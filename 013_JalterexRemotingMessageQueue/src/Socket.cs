@@ -56,7 +56,7 @@ namespace Jalterex.Remoting.MessageQueue
                 _bind.Add(endpoint);
         }
 
-        public void Run(Int64 millisecondsTimeout = 0, CancellationToken cancellationToken = new CancellationToken())
+        public void Run(Int64 millisecondsTimeout = 1000, CancellationToken cancellationToken = new CancellationToken())
         {
             RunCore(millisecondsTimeout, cancellationToken);
         }

@@ -10,6 +10,7 @@ using Jalterex.Remoting.MessageQueue;
 using Tacho.CardReader.Remoting;
 using Tacho.CardReader.Remoting.Protocol;
 using Xunit;
+using ZeroMQ;
 using QueueMessage = Jalterex.Remoting.MessageQueue.Message;
 
 namespace Tests.Remoting
@@ -109,6 +110,23 @@ namespace Tests.Remoting
                 ui.Stop();
                 service.Stop();
             }
+        }
+
+        [Fact]
+        public void QueueRefusesABadIvAndWaitsOnAnIdleSocket()
+        {
+            var id = Guid.NewGuid();
+            var keys = new Keys { Key = new byte[32] };
+            var frames = new MessageEncryptor(id, keys).TryEncrypt(new QueueMessage(id, DateTime.UtcNow, new byte[] { 1 }));
+            frames[2] = new ZFrame(new byte[3]);
+            Assert.Null(new MessageDecryptor(keys).TryDecrypt(frames));
+
+            // The default timeout waits in the poll rather than spinning on it.
+            var pulls = 0;
+            using (var socket = new global::Jalterex.Remoting.MessageQueue.Socket(id, () => { pulls++; return null; }, _ => { }))
+            using (var stop = new CancellationTokenSource(300))
+                socket.Run(cancellationToken: stop.Token);
+            Assert.InRange(pulls, 1, 3);
         }
     }
 }
