@@ -30,6 +30,8 @@ namespace Tacho.CardReader.Pcsc
         private readonly CardRegistry _cardRegistry;
         private readonly Timer _timer;
         private ICardReader _reader;
+        private ISCardContext _context;
+        private readonly SemaphoreSlim _tick = new SemaphoreSlim(1);
         private CancellationToken _cancellationToken = CancellationToken.None;
 
         public PcscReaderContext(string port, CardRegistry cardRegistry)
@@ -77,9 +79,10 @@ namespace Tacho.CardReader.Pcsc
                 ISCardContext context = null;
                 try
                 {
-                    // The established context is not disposed here because the reader connection
-                    // made from it stays in use after this method returns.
-                    context = ContextFactory.Instance.Establish(SCardScope.System);
+                    // The established context is kept, not disposed here, because the reader
+                    // connection made from it stays in use after this method returns; Dispose
+                    // releases it.
+                    this._context = context = ContextFactory.Instance.Establish(SCardScope.System);
                     this._reader = context.ConnectReader(this.DevicePort, SCardShareMode.Shared, SCardProtocol.Any);
                     Log.Trace($"Connect() -> Opening connection {this.ConnectionId} using protocol [{this._reader.Protocol}]");
                     this._cardRegistry.RegisterCardSlot(this.ConnectionId, new CardModel
@@ -332,6 +335,13 @@ namespace Tacho.CardReader.Pcsc
         /// </summary>
         private async void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // A tick that comes while the last one still runs is skipped, so two never use the
+            // reader at once.
+            if (!this._tick.Wait(0))
+            {
+                return;
+            }
+
             try
             {
                 var isInserted = await this.IsCardInserted(0).ConfigureAwait(false);
@@ -345,11 +355,12 @@ namespace Tacho.CardReader.Pcsc
                     this.IsInserted = isInserted;
                 }
 
-                // Runs on every tick without a card: the reader is reconnected and the identity
-                // files are read again, so a newly inserted card is picked up.
+                // Runs on every tick without a card: the reader is reconnected, leaving the card as
+                // it is, which fails while the reader is empty; once it succeeds the identity files
+                // are read again, so a newly inserted card is picked up.
                 if (!isInserted)
                 {
-                    this._reader.Reconnect(SCardShareMode.Shared, SCardProtocol.Any, SCardReaderDisposition.Eject);
+                    this._reader.Reconnect(SCardShareMode.Shared, SCardProtocol.Any, SCardReaderDisposition.Leave);
                     await this.ReadDataFromCard().ConfigureAwait(false);
                 }
             }
@@ -360,6 +371,10 @@ namespace Tacho.CardReader.Pcsc
             catch (Exception ex)
             {
                 Log.Error(ex, ex.Message);
+            }
+            finally
+            {
+                this._tick.Release();
             }
         }
 
@@ -442,8 +457,8 @@ namespace Tacho.CardReader.Pcsc
         private byte[] Transmit(byte[] apdu)
         {
             Log.Trace($"[{this.ConnectionId}] [{this._reader.Protocol}] >>: {BitConverter.ToString(apdu).Replace("-", string.Empty, StringComparison.Ordinal)}");
-            // Replies larger than 256 bytes do not fit this buffer.
-            var output = new byte[256];
+            // Room for 256 data bytes and the two status bytes.
+            var output = new byte[258];
             var outputLength = this._reader.Transmit(apdu, output);
             var buffer = output.AsSpan(0, outputLength).ToArray();
             Log.Trace($"[{this.ConnectionId}] [{this._reader.Protocol}] <<: {BitConverter.ToString(buffer.ToArray()).Replace("-", string.Empty, StringComparison.Ordinal)}");
@@ -452,9 +467,10 @@ namespace Tacho.CardReader.Pcsc
 
         protected virtual void Dispose(bool dispose)
         {
-            // OnCardConnectImei is not unsubscribed here.
             this._cardRegistry.OnCardReleaseImei -= this.CardRegistry_OnCardReleaseImei;
+            this._cardRegistry.OnCardConnectImei -= this.CardRegistry_OnCardConnectImei;
             this._reader?.Dispose();
+            this._context?.Dispose();
             this._timer?.Dispose();
         }
     }

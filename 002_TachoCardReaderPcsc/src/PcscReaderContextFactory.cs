@@ -16,7 +16,7 @@ namespace Tacho.CardReader.Pcsc
         }
 
         /// <summary>
-        /// On failure this returns a single empty reader name, not an empty list.
+        /// On failure (no PC/SC service, no reader) this returns an empty list.
         /// </summary>
         public IEnumerable<string> GetReaders()
         {
@@ -27,7 +27,7 @@ namespace Tacho.CardReader.Pcsc
             }
             catch (Exception)
             {
-                return new[] { string.Empty };
+                return Array.Empty<string>();
             }
         }
 

@@ -35,10 +35,7 @@ namespace PCSC
 
         public SCardError Reconnect(SCardShareMode mode, SCardProtocol preferredProtocols, SCardReaderDisposition initialization)
         {
-            // pcsclite refuses to eject on reconnect. Leaving the card does what the callers expect of
-            // it: no card while the reader is empty, and a newly inserted card is powered up.
-            var native = initialization == SCardReaderDisposition.Eject ? (nuint)SCardReaderDisposition.Leave : (nuint)initialization;
-            var error = (SCardError)(long)Native.SCardReconnect(this._card, (nuint)mode, (nuint)preferredProtocols, native, out var protocol);
+            var error = (SCardError)(long)Native.SCardReconnect(this._card, (nuint)mode, (nuint)preferredProtocols, (nuint)initialization, out var protocol);
             if (error == SCardError.Success)
             {
                 this.ActiveProtocol = (SCardProtocol)protocol;

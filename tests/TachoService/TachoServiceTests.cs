@@ -55,7 +55,7 @@ namespace Tests.TachoService
         public void InsertCard()
         {
             _card = new CancellationTokenSource();
-            _ = Card.Run("127.0.0.1", Card.DefaultPort + 1, Convert.FromHexString("00" + CardId[..48]), Convert.FromHexString(CardId[48..]), _card.Token);
+            _ = Card.Run("127.0.0.1", Card.DefaultPort + 1, Convert.FromHexString("00" + CardId[..48]), Convert.FromHexString(CardId[48..]).Concat(new byte[248]).ToArray(), _card.Token);
         }
 
         public void RemoveCard() => _card.Cancel();
@@ -143,6 +143,8 @@ namespace Tests.TachoService
             Assert.Equal(ConnectError.NoCard, _service.Connect(7, 222).Error);
             Assert.Equal("9000", Convert.ToHexString(_service.Transmit(7, 111, "00A4020C020005").Response));
             Assert.Equal("FEDCBA98765432109000", Convert.ToHexString(_service.Transmit(7, 111, "00B0000008").Response));
+            // Le 00: the whole 256 bytes of EF IC and the status word.
+            Assert.Equal(258, _service.Transmit(7, 111, "00B0000000").Response.Length);
 
             await _service.Server.SendAsync(new Release { CompanyId = 7, Imei = 111 });
             Assert.Equal(ConnectError.Success, _service.Connect(7, 222).Error);
