@@ -38,7 +38,7 @@ namespace Tacho.CardReader.Lisle
             catch {}
             
             // if anything goes wrong, Lisle reader detection should never break the entire testing setup
-            return new[] { string.Empty };
+            return new string[0];
         }
     }
 }

@@ -35,7 +35,7 @@ namespace Tacho.CardReader.Lisle
                 }
             }
             
-            yield return null;
+            yield break;
         }
     }
 }

@@ -77,9 +77,10 @@ namespace Tests.Lisle
         }
 
         [Fact]
-        public void GetReadersWithoutWmiGivesTheEmptyName()
+        public void GetReadersWithoutWmiGivesNoReaders()
         {
-            Assert.Equal(new[] { string.Empty }, new LisleReaderContextFactory(new CardRegistry()).GetReaders());
+            Assert.Empty(new LisleReaderContextFactory(new CardRegistry()).GetReaders());
+            Assert.Empty(new PnpDeviceFinder().FindPnpDevices(new string[0]));
         }
 
         /// <summary>

@@ -26,7 +26,6 @@ namespace Lisle.Reader.Core
         public LisleReaderService(IReadOnlyCollection<string> ports)
         {
             var factory = new LisleReaderContextFactory(_registry);
-            // The search ends its list with null, and gives only the empty name when it fails.
             _contexts =
                 (ports.Count > 0 ? ports : factory.GetReaders())
                 .Where(x => !string.IsNullOrEmpty(x))
