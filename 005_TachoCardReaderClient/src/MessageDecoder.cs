@@ -30,11 +30,11 @@ namespace Tacho.CardReader.Client
         {
             try
             {
-                // The mark lets a frame that has not fully arrived be rewound and read again on a
-                // later call.
-                input.MarkReaderIndex();
                 while (input.IsReadable(4))
                 {
+                    // The mark lets a frame that has not fully arrived be rewound and read again on a
+                    // later call.
+                    input.MarkReaderIndex();
                     var length = input.ReadInt();
                     if (length == 0)
                     {
