@@ -43,6 +43,7 @@ namespace Tacho.CardReader.Client
             {
                 if (!IsValidPrefix(buffer))
                 {
+                    buffer.Release();
                     context.CloseAsync();
                     return;
                 }
@@ -59,6 +60,11 @@ namespace Tacho.CardReader.Client
                 context.Channel.Pipeline.AddLast(new MessageDecoder(id, _serializer));
                 context.Channel.Pipeline.AddLast(new MessageHandler(_cardRegistry, _commandObserver));
                 context.Channel.Pipeline.AddLast(new IdleHandler());
+                // Bytes that came in the same read as the handshake go on to the decoder.
+                if (buffer.IsReadable())
+                    context.Channel.Pipeline.FireChannelRead(buffer);
+                else
+                    buffer.Release();
             }
         }
 
