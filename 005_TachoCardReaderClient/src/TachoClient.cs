@@ -82,8 +82,8 @@ namespace Tacho.CardReader.Client
             try
             {
                 _logger.LogInformation(data.ToString());
-                // Returns null instead of a task when no channel has been connected yet.
-                return _bootstrapChannel?.WriteAndFlushAsync(data);
+                // Returns a completed task when no channel has been connected yet.
+                return _bootstrapChannel?.WriteAndFlushAsync(data) ?? Task.CompletedTask;
             }
             catch (Exception e)
             {
