@@ -35,16 +35,16 @@ namespace Jalterex.Tacho.CardReader.Config
                 return null;
             }
 
-            // Invariant culture parsing accepts forms like "00:02:00"; a plain integer such as
-            // "90000" fails here and is read below as milliseconds, giving 90 seconds.
-            if (TimeSpan.TryParse(x, CultureInfo.InvariantCulture, out var value))
-            {
-                return value;
-            }
-
+            // A plain integer such as "90000" is read as milliseconds, giving 90 seconds; other
+            // forms like "00:02:00" are parsed below in invariant culture.
             if (int.TryParse(x, out var milliseconds))
             {
                 return TimeSpan.FromMilliseconds(milliseconds);
+            }
+
+            if (TimeSpan.TryParse(x, CultureInfo.InvariantCulture, out var value))
+            {
+                return value;
             }
 
             return null;
