@@ -171,9 +171,7 @@ namespace Jalterex.Tacho.CardReader
 					Log.WarnFormat("[{0}] Reconnect(mode: {1}, protocol: {2}, disposition: {3}) {4}", Name, Mode, protocol, disposition, SCardHelper.StringifyError(error));
 				}
 
-				// Returns true even when the reconnect fails, so callers go on after a failed
-				// reset. The protocol loop also stops at the first attempt.
-				return true;
+				return false;
 			}
 			catch (Exception ex)
 			{
@@ -345,8 +343,9 @@ namespace Jalterex.Tacho.CardReader
 				Byte sw1 = (Byte)sw12;
 				Byte sw2 = (Byte)resp;
 
-				// A "data available" or "wrong Le" status is answered at once with GetResponse (00
-				// C0 00 00), using SW2 as the length. The second reply replaces the first.
+				// A "data available" status is answered at once with GetResponse (00 C0 00 00), and a
+				// "wrong Le" status by the same command again; both use SW2 as the length. The second
+				// reply replaces the first.
 				switch ((SW1Code)sw1)
 				{
 					case SW1Code.DataAvailable:
@@ -355,10 +354,17 @@ namespace Jalterex.Tacho.CardReader
 							if (Log.IsWarnEnabled)
 							{
 								Log.WarnFormat("SW1 SW2 = {0:X2} {1:X2} [{2}]", sw1, sw2, Translate.TranslateSw(sw1, sw2));
-								Log.Warn("Wrong response length received. Sending GetResponse command");
+								Log.Warn("Wrong response length received. Sending GetResponse or the command again");
 							}
 
-							response = TranslateTransmit(reader, new byte[] { 0x00, 0xC0, 0x00, 0x00, sw2 });
+							byte[] next = { 0x00, 0xC0, 0x00, 0x00, sw2 };
+							if ((SW1Code)sw1 == SW1Code.WrongLengthLe)
+							{
+								next = (byte[])apdu.Clone();
+								next[next.Length - 1] = sw2;
+							}
+
+							response = TranslateTransmit(reader, next);
 							break;
 						}
 				}
@@ -406,11 +412,12 @@ namespace Jalterex.Tacho.CardReader
 			// which then sends the stored command.
 			if (_apduRequestProtocol == SCardProtocol.T0 && protocol == SCardProtocol.T1)
 			{
-				// Assumes a command was stored earlier in this instance. Otherwise _buffer is
-				// null.
+				// Sends the stored command once; with none stored the GetResponse itself is sent.
 				if (apduRequest[1] == 0xC0)
 				{
-					return DoTransmit(reader, _buffer);
+					byte[] stored = _buffer;
+					_buffer = null;
+					return DoTransmit(reader, stored ?? apduRequest);
 				}
 
 				// One byte longer than the request, to hold the appended Le.
@@ -449,10 +456,10 @@ namespace Jalterex.Tacho.CardReader
 				}
 			}
 
-			// Built for T=1 but the reader runs T=0. The trailing Le is removed (22 to 21 bytes,
-			// 15 to 14), the command is sent, and a 2-byte status is followed by GetResponse with
-			// SW2 as the length.
-			if (_apduRequestProtocol == SCardProtocol.T1 && protocol == SCardProtocol.T0)
+			// Built for T=1 but the reader runs T=0. For InternalAuthenticate and ReadBinary the
+			// trailing Le is removed (22 to 21 bytes, 15 to 14), the command is sent, and a 2-byte
+			// status is followed by GetResponse with SW2 as the length. Others are sent as they are.
+			if (_apduRequestProtocol == SCardProtocol.T1 && protocol == SCardProtocol.T0 && (apduRequest[1] == 0x88 || apduRequest[1] == 0xB0))
 			{
 				byte[] response = null;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -15,6 +16,7 @@ using Jalterex.Tacho.CardReader.Config;
 using Jalterex.Tacho.CardReader.Hosting;
 using JalterexServer;
 using Lisle.Reader.Core;
+using PCSC;
 using Tacho.CardReader.Remoting;
 using Tacho.CardReader.Remoting.Protocol;
 using Topshelf;
@@ -87,6 +89,43 @@ namespace Tests.Jalterex
 
             Assert.Equal(0, service.ExitCode);
             Assert.Contains("Identifier Reader Server stopped", await output);
+        }
+
+        [Fact]
+        public void MessageWindowInMillisecondsIsReadAsMilliseconds()
+        {
+            Assert.Equal(TimeSpan.FromSeconds(90), new NameValueCollection { ["w"] = "90000" }.GetTimeSpan("w"));
+        }
+
+        [Fact]
+        public void ReaderContextReportsAFailedReconnect()
+        {
+            // ReaderContext is internal; one that never connected gets an error from every reconnect.
+            var type = typeof(ReaderService).Assembly.GetType("Jalterex.Tacho.CardReader.ReaderContext");
+            using var context = (IDisposable)Activator.CreateInstance(type, Reader, SCardProtocol.Any);
+            Assert.False((bool)type.GetMethod("Reconnect").Invoke(context, new object[] { SCardReaderDisposition.Reset }));
+        }
+
+        [Fact]
+        public async Task ReaderServiceSendsAWrongLeCommandAgainAndAT1UpdateBinaryOnT0()
+        {
+            var reader = ReaderService.Default;
+            using var card = new CancellationTokenSource();
+            var inserted = VirtualCard.Card.Run("127.0.0.1", VirtualCard.Card.DefaultPort, Icc, Ic, card.Token);
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => reader.ReadCardId(Reader) != null, Wait));
+                // EF IC holds 8 bytes, so Le 10 gets 6C 08 and the read is sent again with Le 08.
+                reader.Transmit(Reader, Convert.FromHexString("00A4020C020005"));
+                Assert.Equal(Ic.Concat(new byte[] { 0x90, 0 }), reader.Transmit(Reader, Convert.FromHexString("00B0000010")));
+                // vpcd runs T=0: an UpdateBinary in T=1 form reaches the card, which refuses secure messaging.
+                Assert.Equal(new byte[] { 0x68, 0x82 }, reader.Transmit(Reader, Convert.FromHexString("0CD60000050102030405")));
+            }
+            finally
+            {
+                card.Cancel();
+                await inserted;
+            }
         }
 
         [Fact]
