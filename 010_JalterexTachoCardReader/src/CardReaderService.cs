@@ -16,6 +16,7 @@ namespace Jalterex.Tacho.CardReader
         private readonly IRemotingServer _remotingServer;
         private readonly IDisposable _statusUpdateSubscription;
         private readonly IReaderManager _readerManager;
+        private readonly Action _forwardStatusChanged;
         private event Action StatusChanged = () => { };
 
         public CardReaderService(IReaderManager readerManager, IRemotingServer remotingServer)
@@ -50,7 +51,8 @@ namespace Jalterex.Tacho.CardReader
 
             // Reader manager changes are forwarded through this class's own event so the status
             // stream has one source to observe.
-            readerManager.StatusChanged += () => StatusChanged();
+            _forwardStatusChanged = () => StatusChanged();
+            readerManager.StatusChanged += _forwardStatusChanged;
 
             // Fires immediately and then every 60 seconds, so a status goes out at startup and at
             // least once a minute with no changes.
@@ -95,6 +97,8 @@ namespace Jalterex.Tacho.CardReader
 
         public void Dispose()
         {
+            _remotingServer.PacketReceived -= OnPacketReceived;
+            _readerManager.StatusChanged -= _forwardStatusChanged;
             _statusUpdateSubscription.Dispose();
         }
 

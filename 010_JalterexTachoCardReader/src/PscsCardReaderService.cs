@@ -22,6 +22,7 @@ namespace Jalterex.Tacho.CardReader
         private readonly IRemotingServer _remotingServer;
         private readonly IDisposable _statusUpdateSubscription;
         private readonly IReaderManager _readerManager;
+        private readonly Action _forwardStatusChanged;
         private event Action StatusChanged = () => { };
 
         public PscsCardReaderService(IReaderManager readerManager, IRemotingServer remotingServer)
@@ -40,7 +41,8 @@ namespace Jalterex.Tacho.CardReader
 
             // Forwards reader and card changes into the same event that packet handling raises, so
             // both feed one status stream.
-            readerManager.StatusChanged += () => StatusChanged();
+            _forwardStatusChanged = () => StatusChanged();
+            readerManager.StatusChanged += _forwardStatusChanged;
 
             var initial =
                 Observable
@@ -86,6 +88,8 @@ namespace Jalterex.Tacho.CardReader
 
         public void Dispose()
         {
+            _remotingServer.PacketReceived -= OnPacketReceived;
+            _readerManager.StatusChanged -= _forwardStatusChanged;
             _statusUpdateSubscription.Dispose();
         }
 
