@@ -5,7 +5,7 @@ using PCSC;
 namespace Tacho.CardReader.Apdu.Commands
 {
     /// <summary>
-    /// Get Data: header plus Le; the last byte is always taken as Le.
+    /// Get Data: header plus Le; the last byte after the header is taken as Le.
     /// </summary>
     public class GetDataCommand : Command
     {
@@ -15,11 +15,13 @@ namespace Tacho.CardReader.Apdu.Commands
         {
             base.ParseData(apdu);
 
-            // With a bare 4-byte header this reads P2 as Le, so the rebuilt packet gets an extra
-            // byte equal to P2.
-            int position = apdu.Length - 1;
+            // A bare 4-byte header has no Le, which then stays 0.
+            if (apdu.Length > 4)
+            {
+                int position = apdu.Length - 1;
 
-            Le = apdu[position];
+                Le = apdu[position];
+            }
         }
 
         public override byte[] ToByteArray(SCardProtocol protocol)

@@ -30,10 +30,13 @@ namespace Tacho.CardReader.Apdu.Commands
                 return;
             }
 
-            // A bare 4-byte header takes P2 as Le.
-            int position = apdu.Length - 1;
+            // A bare 4-byte header has no Le, which then stays 0.
+            if (apdu.Length > 4)
+            {
+                int position = apdu.Length - 1;
 
-            Le = apdu[position];
+                Le = apdu[position];
+            }
         }
 
         public override byte[] ToByteArray(SCardProtocol protocol)

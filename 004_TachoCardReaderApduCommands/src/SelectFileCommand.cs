@@ -30,7 +30,7 @@ namespace Tacho.CardReader.Apdu.Commands
 
                 // With Lc 0 this is true for any packet longer than 5 bytes, so the last byte
                 // becomes Le.
-                if (apdu.Length > 5 + Convert.ToInt32(Lc))
+                if (apdu.Length == 5 || apdu.Length > 5 + Convert.ToInt32(Lc))
                 {
                     int position = apdu.Length - 1;
 

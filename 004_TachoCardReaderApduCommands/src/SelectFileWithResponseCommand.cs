@@ -28,7 +28,8 @@ namespace Tacho.CardReader.Apdu.Commands
                     Data = apdu.Slice(5, Convert.ToInt32(Lc)).ToArray();
                 }
 
-                if (apdu.Length > 5 + Convert.ToInt32(Lc))
+                // A 5-byte packet is the header and Le.
+                if (apdu.Length == 5 || apdu.Length > 5 + Convert.ToInt32(Lc))
                 {
                     int position = apdu.Length - 1;
 
