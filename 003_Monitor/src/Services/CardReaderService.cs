@@ -59,7 +59,11 @@ namespace Monitor.Services
             {
                 try
                 {
-                    await _serviceConnection.StartAsync();
+                    // A connection that started before a failed request is not started again.
+                    if (_serviceConnection.State == HubConnectionState.Disconnected)
+                    {
+                        await _serviceConnection.StartAsync();
+                    }
                     // The connected state is raised before the version and card requests go out.
                     OnConnectionStateChanged?.Invoke(this, _serviceConnection.State);
                     await _serviceConnection.SendAsync("GetVersion");
