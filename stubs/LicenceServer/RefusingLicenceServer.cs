@@ -49,7 +49,7 @@ namespace LicenceServer
     {
         private static void Main(string[] args)
         {
-            // The default matches keyRequestUrl in 001_ApplyKey/appsettings.json.
+            // The default matches keyRequestUrl in ApplyKey/appsettings.json.
             var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:5380/";
 
             using (new RefusingLicenceServer(prefix))

@@ -1,4 +1,4 @@
-// Stand-in for the Lisle device: a two-slot Lisle card reader on a serial port, answering 012's reader frames.
+// Stand-in for the Lisle device: a two-slot Lisle card reader on a serial port, answering the ReaderPacket frames of Tacho.CardReader.Shared.
 using System;
 using System.IO;
 using System.IO.Ports;

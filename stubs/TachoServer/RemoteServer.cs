@@ -1,5 +1,5 @@
 // Stand-in for the remote server that commands the Tacho service's readers: DotNetty on TCP with the client's
-// handshake (005's ConnectionHandler) and its length-prefixed encrypted frames (008's serializer, 009's packets).
+// handshake (its ConnectionHandler) and its length-prefixed encrypted frames (the remoting's serializer, the protocol's packets).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -72,9 +72,9 @@ namespace Tests.Jalterex
             var packets = Collect(server.Packets);
             var dotnet = Environment.ProcessPath.EndsWith("dotnet") ? Environment.ProcessPath : "dotnet";
             // The program runs from its own build output, which holds its App.config and its dependencies.
-            var output011 = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../..", "../011_JalterexTachoCardReader/bin",
+            var serviceOutput = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../..", "../Jalterex.Tacho.CardReader.Service/bin",
                 Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))), "net10.0"));
-            var start = new ProcessStartInfo(dotnet, "Jalterex.Tacho.CardReader.Service.dll") { RedirectStandardOutput = true, WorkingDirectory = output011 };
+            var start = new ProcessStartInfo(dotnet, "Jalterex.Tacho.CardReader.Service.dll") { RedirectStandardOutput = true, WorkingDirectory = serviceOutput };
             using var service = Process.Start(start);
             var output = service.StandardOutput.ReadToEndAsync();
             try

@@ -57,7 +57,7 @@ namespace Tests.Remoting
             ui.Connect(endpoint);
             ui.Start();
 
-            // A peer on 013's socket that can send with another key or an old time.
+            // A peer on the message queue's socket that can send with another key or an old time.
             var peerKeys = new Keys { Key = key };
             var peer = new MessageSocket(peerId, new CryptoMessageSerializer(peerId, peerKeys));
             var peerReceived = new BlockingCollection<QueueMessage>();

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests.TachoService
 {
     /// <summary>
-    /// 005's handshake and framing on an in-memory channel, fed with what the server sends.
+    /// The client's handshake and framing on an in-memory channel, fed with what the server sends.
     /// </summary>
     public class TachoClientPipelineTests
     {
