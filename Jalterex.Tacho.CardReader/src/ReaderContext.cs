@@ -348,8 +348,8 @@ namespace Jalterex.Tacho.CardReader
 				// reply replaces the first.
 				switch ((SW1Code)sw1)
 				{
-					case SW1Code.DataAvailable:
-					case SW1Code.WrongLengthLe:
+					case SW1Code.NormalDataResponse:
+					case SW1Code.ErrorP3Incorrect:
 						{
 							if (Log.IsWarnEnabled)
 							{
@@ -358,7 +358,7 @@ namespace Jalterex.Tacho.CardReader
 							}
 
 							byte[] next = { 0x00, 0xC0, 0x00, 0x00, sw2 };
-							if ((SW1Code)sw1 == SW1Code.WrongLengthLe)
+							if ((SW1Code)sw1 == SW1Code.ErrorP3Incorrect)
 							{
 								next = (byte[])apdu.Clone();
 								next[next.Length - 1] = sw2;

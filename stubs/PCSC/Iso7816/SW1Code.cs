@@ -5,13 +5,11 @@ namespace PCSC.Iso7816
     {
         /// <summary>61: SW2 gives the number of answer bytes still waiting (GET RESPONSE fetches them).</summary>
         NormalDataResponse = 0x61,
-        DataAvailable = 0x61,
 
         /// <summary>67: wrong length.</summary>
         ErrorWrongLength = 0x67,
 
         /// <summary>6C: wrong Le; SW2 gives the right one.</summary>
-        ErrorP3Incorrect = 0x6C,
-        WrongLengthLe = 0x6C
+        ErrorP3Incorrect = 0x6C
     }
 }
