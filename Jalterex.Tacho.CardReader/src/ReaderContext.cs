@@ -339,8 +339,7 @@ namespace Jalterex.Tacho.CardReader
 					return null;
 				}
 
-				int? sw12 = resp >> 8;
-				Byte sw1 = (Byte)sw12;
+				Byte sw1 = (Byte)(resp >> 8);
 				Byte sw2 = (Byte)resp;
 
 				// A "data available" status is answered at once with GetResponse (00 C0 00 00), and a
@@ -478,9 +477,9 @@ namespace Jalterex.Tacho.CardReader
 				// ReadBinary
 				if (apduRequest[1] == 0xB0)
 				{
-					byte[] tmp = new byte[14];
-					Array.Copy(apduRequest, tmp, 14);
-					response = DoTransmit(reader, tmp);
+					byte[] apdu0 = new byte[14];
+					Array.Copy(apduRequest, apdu0, 14);
+					response = DoTransmit(reader, apdu0);
 					if (response.Length != 2)
 					{
 						return response;
