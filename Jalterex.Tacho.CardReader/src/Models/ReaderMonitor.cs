@@ -146,16 +146,16 @@ namespace Jalterex.Tacho.CardReader.Models
             {
                 return group
                     .DistinctUntilChanged()
-                    .Scan(new { State1 = State.None, State2 = State.None }, (x, state) => new { State1 = x.State2, State2 = state })
+                    .Scan(new { Previous = State.None, Current = State.None }, (x, state) => new { Previous = x.Current, Current = state })
                     .Select(x => new
                     {
                         Reader = group.Key,
-                        x.State1,
-                        x.State2,
+                        x.Previous,
+                        x.Current,
                     });
             })
             .SelectMany(x => x)
-            .Select(x => new StateChange(x.Reader, x.State1, x.State2));
+            .Select(x => new StateChange(x.Reader, x.Previous, x.Current));
     }
 
     public static class ReaderMonitorEx
