@@ -8,41 +8,41 @@ namespace Jalterex.Tacho.CardReader.Config
     {
         public static string GetString(this NameValueCollection settings, string key)
         {
-            var x = settings[key];
+            var text = settings[key];
             // Blank or whitespace-only values count as missing, so every getter below returns null
             // for them.
-            return string.IsNullOrWhiteSpace(x) ? null : x;
+            return string.IsNullOrWhiteSpace(text) ? null : text;
         }
 
         public static Guid? GetGuid(this NameValueCollection settings, string key)
         {
-            var x = settings.GetString(key);
+            var text = settings.GetString(key);
 
-            if (x == null)
+            if (text == null)
             {
                 return null;
             }
 
-            return Guid.TryParse(x, out var guid) ? guid : (Guid?)null;
+            return Guid.TryParse(text, out var guid) ? guid : (Guid?)null;
         }
 
         public static TimeSpan? GetTimeSpan(this NameValueCollection settings, string key)
         {
-            var x = settings.GetString(key);
+            var text = settings.GetString(key);
 
-            if (x == null)
+            if (text == null)
             {
                 return null;
             }
 
             // A plain integer such as "90000" is read as milliseconds, giving 90 seconds; other
             // forms like "00:02:00" are parsed below in invariant culture.
-            if (int.TryParse(x, out var milliseconds))
+            if (int.TryParse(text, out var milliseconds))
             {
                 return TimeSpan.FromMilliseconds(milliseconds);
             }
 
-            if (TimeSpan.TryParse(x, CultureInfo.InvariantCulture, out var value))
+            if (TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out var value))
             {
                 return value;
             }
@@ -52,9 +52,9 @@ namespace Jalterex.Tacho.CardReader.Config
 
         public static byte[] GetBytesBase64(this NameValueCollection settings, string key)
         {
-            var x = settings.GetString(key);
+            var text = settings.GetString(key);
 
-            if (x == null)
+            if (text == null)
             {
                 return null;
             }
@@ -63,7 +63,7 @@ namespace Jalterex.Tacho.CardReader.Config
             // missing setting.
             try
             {
-                return Convert.FromBase64String(x);
+                return Convert.FromBase64String(text);
             }
             catch
             {
