@@ -29,7 +29,7 @@ namespace Jalterex.Tacho.CardReader.Config
             var key = settings.GetBytesBase64("remoting:key");
             // A missing or unparsable window falls back to one minute, whereas identity and key
             // have no default.
-            var time = settings.GetTimeSpan("remoting:message-window") ?? TimeSpan.FromMinutes(1);
+            var messageWindow = settings.GetTimeSpan("remoting:message-window") ?? TimeSpan.FromMinutes(1);
 
             // Identity and key must be present and valid; startup stops here rather than running
             // with partial credentials.
@@ -43,7 +43,7 @@ namespace Jalterex.Tacho.CardReader.Config
                 throw new InvalidOperationException("Configuration setting \"remoting:key\" is missing or invalid.");
             }
 
-            return RemotingFactory.Create(identity.Value, key, time);
+            return RemotingFactory.Create(identity.Value, key, messageWindow);
         }
     }
 }
