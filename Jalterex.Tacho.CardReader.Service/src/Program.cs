@@ -23,16 +23,16 @@ namespace Jalterex.Tacho.CardReader
 
             // Must name a ReaderType member; matching ignores case, so "lisle" and "LISLE" both
             // select Lisle.
-            var s = ConfigurationManager.AppSettings["reader-type"];
+            var readerTypeSetting = ConfigurationManager.AppSettings["reader-type"];
 
-            if (string.IsNullOrEmpty(s))
+            if (string.IsNullOrEmpty(readerTypeSetting))
             {
                 throw new InvalidOperationException("Parameter \"reader-type\" is not defined or empty.");
             }
 
             // Enum.TryParse also accepts numeric strings and "Unknown"; those pass here and are
             // rejected later when the host is built.
-            if (!Enum.TryParse<ReaderType>(s, true, out ReaderType readerType))
+            if (!Enum.TryParse<ReaderType>(readerTypeSetting, true, out ReaderType readerType))
             {
                 throw new InvalidOperationException("Parameter \"reader-type\" is invalid.");
             }
