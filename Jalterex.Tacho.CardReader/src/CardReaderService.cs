@@ -199,13 +199,13 @@ namespace Jalterex.Tacho.CardReader
         {
             // Identifiers are keyed by hex string; for duplicate identifiers the first company in
             // the list wins, so ToDictionary never sees a duplicate key.
-            var company = updateCompany
+            var companies = updateCompany
                 .Items
                 .Select(x => new { Id = x.Identifier.ToHexString(), CompanyId = x.CompanyId })
                 .GroupBy(x => x.Id, x => x.CompanyId, (id, values) => new { Id = id, CompanyId = values.First() })
                 .ToDictionary(x => x.Id, x => x.CompanyId);
 
-            _readerManager.UpdateCompany(company);
+            _readerManager.UpdateCompany(companies);
 
             StatusChanged();
         }

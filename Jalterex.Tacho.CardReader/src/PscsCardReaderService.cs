@@ -44,7 +44,7 @@ namespace Jalterex.Tacho.CardReader
             _forwardStatusChanged = () => StatusChanged();
             readerManager.StatusChanged += _forwardStatusChanged;
 
-            var initial =
+            var timer =
                 Observable
                 .Timer(TimeSpan.Zero, StatusUpdateInterval)
                 .Select(_ => Unit.Default);
@@ -64,7 +64,7 @@ namespace Jalterex.Tacho.CardReader
             // burst of ten changes yields one send.
             _statusUpdateSubscription =
                 Observable
-                .Merge(initial, notify, registered)
+                .Merge(timer, notify, registered)
                 .Sample(TimeSpan.FromSeconds(1))
                 .Select(_ => readerManager.GetStates().ToStatus())
                 .Subscribe(x => remotingServer.TryEnqueue(x));
