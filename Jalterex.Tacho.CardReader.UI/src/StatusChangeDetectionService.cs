@@ -53,17 +53,17 @@ namespace Jalterex.Tacho.CardReader.UI
 
         struct State
         {
-            readonly ISet<string> _cards1;
-            readonly ISet<string> _cards2;
-            readonly IReadOnlyDictionary<string, string> _readers1;
-            readonly IReadOnlyDictionary<string, string> _readers2;
+            readonly ISet<string> _previousCards;
+            readonly ISet<string> _currentCards;
+            readonly IReadOnlyDictionary<string, string> _previousReaders;
+            readonly IReadOnlyDictionary<string, string> _currentReaders;
 
-            public State(ISet<string> cards1, ISet<string> cards2, IReadOnlyDictionary<string, string> readers1, IReadOnlyDictionary<string, string> readers2)
+            public State(ISet<string> previousCards, ISet<string> currentCards, IReadOnlyDictionary<string, string> previousReaders, IReadOnlyDictionary<string, string> currentReaders)
             {
-                _cards1 = cards1;
-                _cards2 = cards2;
-                _readers1 = readers1;
-                _readers2 = readers2;
+                _previousCards = previousCards;
+                _currentCards = currentCards;
+                _previousReaders = previousReaders;
+                _currentReaders = currentReaders;
             }
 
             public State WithEntries(IEnumerable<Status.Entry> entries)
@@ -79,32 +79,32 @@ namespace Jalterex.Tacho.CardReader.UI
 
             State With(ISet<string> cards, IReadOnlyDictionary<string, string> readers)
             {
-                return new State(_cards2, cards, _readers2, readers);
+                return new State(_currentCards, cards, _currentReaders, readers);
             }
 
             public IEnumerable<string> GetInsertedCards()
             {
-                return _cards1 == null ? (_cards2 ?? Enumerable.Empty<string>())
-                    : _cards2 == null ? Enumerable.Empty<string>()
-                    : _cards2.Except(_cards1);
+                return _previousCards == null ? (_currentCards ?? Enumerable.Empty<string>())
+                    : _currentCards == null ? Enumerable.Empty<string>()
+                    : _currentCards.Except(_previousCards);
             }
 
             public IEnumerable<string> GetRemovedCards()
             {
-                return _cards2 == null ? (_cards1 ?? Enumerable.Empty<string>())
-                    : _cards1 == null ? Enumerable.Empty<string>()
-                    : _cards1.Except(_cards2);
+                return _currentCards == null ? (_previousCards ?? Enumerable.Empty<string>())
+                    : _previousCards == null ? Enumerable.Empty<string>()
+                    : _previousCards.Except(_currentCards);
             }
 
             public string GetInsertedCardReader(string card)
             {
-                _readers2.TryGetValue(card, out var reader);
+                _currentReaders.TryGetValue(card, out var reader);
                 return reader;
             }
 
             public string GetRemovedCardReader(string card)
             {
-                _readers1.TryGetValue(card, out var reader);
+                _previousReaders.TryGetValue(card, out var reader);
                 return reader;
             }
         }
