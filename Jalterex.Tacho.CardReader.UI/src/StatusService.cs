@@ -11,34 +11,34 @@ namespace Jalterex.Tacho.CardReader.UI
     public class StatusService : IDisposable
     {
         public static readonly StatusService Default = new StatusService();
-        readonly IRemotingServer _remotingFactory;
+        readonly IRemotingServer _remotingServer;
         readonly string _serviceEndPoint;
 
         StatusService()
         {
             _serviceEndPoint = ConfigurationManager.AppSettings["service-endpoint"];
             var key = Convert.FromBase64String(ConfigurationManager.AppSettings["remoting:key"]);
-            var iv = Guid.Parse("FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF");
+            var identity = Guid.Parse("FFFFFFFFFFFFFFFFFFFFFFFFFFFFFFFF");
             
-            _remotingFactory = RemotingFactory.Create(iv, key, TimeSpan.FromMinutes(1));
-            Status = _remotingFactory.Packets.Select(x => x.Packet).OfType<global::Tacho.CardReader.Remoting.Protocol.Status>();
+            _remotingServer = RemotingFactory.Create(identity, key, TimeSpan.FromMinutes(1));
+            Status = _remotingServer.Packets.Select(x => x.Packet).OfType<global::Tacho.CardReader.Remoting.Protocol.Status>();
 
-            _remotingFactory.Packets
+            _remotingServer.Packets
                 .Where(x => x.Packet == null)
-                .Subscribe(x => _remotingFactory.TryEnqueue(x.Identity, null));
+                .Subscribe(x => _remotingServer.TryEnqueue(x.Identity, null));
         }
 
         public void Start()
         {
-            _remotingFactory.Connect(_serviceEndPoint);
-            _remotingFactory.Start();
+            _remotingServer.Connect(_serviceEndPoint);
+            _remotingServer.Start();
         }
 
         public IObservable<global::Tacho.CardReader.Remoting.Protocol.Status> Status { get; }
 
         public void Dispose()
         {
-            _remotingFactory.Stop();
+            _remotingServer.Stop();
         }
     }
 }
