@@ -32,8 +32,7 @@ namespace Jalterex.Tacho.CardReader.UI
         {
             lock (this)
             {
-                var version = value.Version ?? UnknownVersionText;
-                Version = version;
+                Version = value.Version ?? UnknownVersionText;
                 var names = new HashSet<string>(_readersByName.Keys);
 
                 foreach (var item in value.Entries)
