@@ -42,8 +42,8 @@ namespace Jalterex.Tacho.CardReader.UI
         static Icon LoadIcon()
         {
             var assembly = Assembly.GetExecutingAssembly();
-            var manifest = assembly.GetManifestResourceNames().FirstOrDefault(x => x.EndsWith(@"logo.ico", StringComparison.OrdinalIgnoreCase));
-            using (var stream = assembly.GetManifestResourceStream(manifest))
+            var resourceName = assembly.GetManifestResourceNames().FirstOrDefault(x => x.EndsWith(@"logo.ico", StringComparison.OrdinalIgnoreCase));
+            using (var stream = assembly.GetManifestResourceStream(resourceName))
             {
                 return new Icon(stream);
             }
