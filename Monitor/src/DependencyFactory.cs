@@ -39,8 +39,8 @@ namespace Monitor
         /// </summary>
         public static void SetupService()
         {
-            var ip = Container.Resolve<ServiceProvider>().Create();
-            Container.RegisterInstance(ip);
+            var connection = Container.Resolve<ServiceProvider>().Create();
+            Container.RegisterInstance(connection);
         }
     }
 }
