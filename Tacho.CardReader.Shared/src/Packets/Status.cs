@@ -28,18 +28,18 @@ namespace Tacho.CardReader.Shared.Packets
 
         public override string ToString()
         {
-            var v = Version ?? "(unknown)";
+            var version = Version ?? "(unknown)";
             // Reads the backing field, so both null and zero-length take the [empty] branch.
             var entries = _entries;
             if (entries == null || entries.Length == 0)
             {
-                return "V:" + v + ";Status:[empty]";
+                return "V:" + version + ";Status:[empty]";
             }
 
             using var writer = new System.IO.StringWriter();
             // Two entries give "V:x;Status:[Count:2,Reader:…,Reader:…]", each entry in its own
             // ToString form.
-            writer.Write("V:{0};Status:[Count:{1}", v, entries.Length);
+            writer.Write("V:{0};Status:[Count:{1}", version, entries.Length);
             foreach (var e in entries)
             {
                 writer.Write(",{0}", e);
