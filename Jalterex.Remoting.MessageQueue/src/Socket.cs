@@ -74,32 +74,32 @@ namespace Jalterex.Remoting.MessageQueue
             var item = new zmq_pollitem_windows_t(_socket.SocketPtr, ZPoll.In | ZPoll.Out);
             Boolean received = false;
             Boolean sent = false;
-            var errCycle = 0;
-            var okSend = 0;
+            var silentCycles = 0;
+            var unsentCycles = 0;
 
             while (!cancellationToken.IsCancellationRequested)
             {
                 _pending.Fill();
-                // Sampled before the cycle so okSend counts cycles that had work queued yet sent
+                // Sampled before the cycle so unsentCycles counts cycles that had work queued yet sent
                 // nothing.
                 var pending = !_pending.IsEmpty;
 
                 var result = RunCycle(&item, millisecondsTimeout, cancellationToken);
                 sent |= (result & RunResult.Sent) == RunResult.Sent;
                 received |= (result & RunResult.Received) == RunResult.Received;
-                // okSend resets on a send or when nothing was queued; otherwise it counts
+                // unsentCycles resets on a send or when nothing was queued; otherwise it counts
                 // consecutive unsent cycles.
-                okSend = ((result & RunResult.Sent) == RunResult.Sent || !pending) ? 0 : okSend + 1;
-                // errCycle counts consecutive cycles without any received message, including idle
+                unsentCycles = ((result & RunResult.Sent) == RunResult.Sent || !pending) ? 0 : unsentCycles + 1;
+                // silentCycles counts consecutive cycles without any received message, including idle
                 // timeouts.
-                errCycle = (result & RunResult.Received) == RunResult.Received ? 0 : errCycle + 1;
+                silentCycles = (result & RunResult.Received) == RunResult.Received ? 0 : silentCycles + 1;
 
-                Log.DebugFormat("{0} - [R: {1}, S: {2}]", result, errCycle, okSend);
+                Log.DebugFormat("{0} - [R: {1}, S: {2}]", result, silentCycles, unsentCycles);
 
                 // Rebuild on an error, 120 cycles without receipt, 30 before the first receipt, or
                 // 30 unsent cycles while work is queued. With a 1000 ms timeout, 30 idle cycles is
                 // roughly 30 seconds.
-                if ((result & RunResult.Error) == RunResult.Error || errCycle >= 120 || (!received && errCycle >= 30) || (!sent && okSend >= 30) || (pending && okSend >= 30))
+                if ((result & RunResult.Error) == RunResult.Error || silentCycles >= 120 || (!received && silentCycles >= 30) || (!sent && unsentCycles >= 30) || (pending && unsentCycles >= 30))
                 {
                     // Destroy must precede Initialize so the old socket and context are released
                     // before the identity is reused.
@@ -107,9 +107,9 @@ namespace Jalterex.Remoting.MessageQueue
                     Initialize();
                     item = new zmq_pollitem_windows_t(_socket.SocketPtr, ZPoll.In | ZPoll.Out);
                     sent = false;
-                    okSend = 0;
+                    unsentCycles = 0;
                     received = false;
-                    errCycle = 0;
+                    silentCycles = 0;
                 }
             }
         }
