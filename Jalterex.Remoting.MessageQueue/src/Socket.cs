@@ -118,12 +118,12 @@ namespace Jalterex.Remoting.MessageQueue
         {
             Log.Info("Initializing ... ");
 
-            ZSocket caSocket;
+            ZSocket socket;
             try
             {
                 // Each socket gets its own context so DisposeSocket can dispose both together.
                 // Linger zero drops unsent messages on dispose instead of blocking.
-                caSocket = new ZSocket(new ZContext(), ZSocketType.ROUTER)
+                socket = new ZSocket(new ZContext(), ZSocketType.ROUTER)
                 {
                     ProbeRouter = true,
                     RouterHandover = true,
@@ -139,22 +139,22 @@ namespace Jalterex.Remoting.MessageQueue
             catch (Exception e)
             {
                 // FailFast ends the process; the throw only satisfies the compiler's
-                // definite-assignment rule for caSocket.
+                // definite-assignment rule for socket.
                 Environment.FailFast(String.Format("Error while creating ZeroMQ context/socket. Error: {0}", e), e);
                 throw;
             }
 
             // The new socket is published before replaying endpoints, and the previous one, if
             // any, is disposed.
-            DisposeSocket(Interlocked.Exchange(ref _socket, caSocket));
+            DisposeSocket(Interlocked.Exchange(ref _socket, socket));
 
             lock (_connect)
                 foreach (var connect in _connect)
-                    caSocket.Connect(connect);
+                    socket.Connect(connect);
 
             lock (_bind)
                 foreach (var bind in _bind)
-                    caSocket.Bind(bind);
+                    socket.Bind(bind);
 
             Log.Info("Initialized");
         }
