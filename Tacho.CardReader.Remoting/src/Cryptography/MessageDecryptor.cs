@@ -59,8 +59,7 @@ namespace Tacho.CardReader.Remoting.Cryptography
                 {
                     return null;
                 }
-                Message? result = Decrypt(content, decoder, identity);
-                return result;
+                return Decrypt(content, decoder, identity);
             }
             catch (Exception ex)
             {

@@ -50,8 +50,7 @@ namespace Tacho.CardReader.Remoting.Cryptography
                 ArraySegment<byte> content = Encrypt(encryptor, _identityArray, message.DateTime, message.Data);
                 byte[] iv = aes.IV;
                 byte[] signature = Signature.Sign(key, content);
-                byte[] data = Format(iv, content, signature);
-                return data;
+                return Format(iv, content, signature);
             }
             catch (Exception ex)
             {
