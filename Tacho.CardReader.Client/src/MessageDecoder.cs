@@ -63,8 +63,7 @@ namespace Tacho.CardReader.Client
                         if (message.HasValue)
                             using (var stream = new MemoryStream(message.Value.Data))
                             {
-                                var response = Packet.Deserialize(stream);
-                                output.Add(response);
+                                output.Add(Packet.Deserialize(stream));
                             }
                     }
                     else

@@ -47,14 +47,13 @@ namespace Tacho.CardReader.Client
                 .Option(ChannelOption.Allocator, new UnpooledByteBufferAllocator())
                 .Handler(new ActionChannelInitializer<ISocketChannel>(channel =>
                 {
-                    IChannelPipeline pipeline = channel.Pipeline;
                     // Added first so it logs the raw bytes, including the handshake.
                     channel.Pipeline.AddFirst(new LoggingHandler("Tacho.CardReader.Client.DotNetty",
                         DotNetty.Handlers.Logging.LogLevel.TRACE));
                     // Reader idle after 60 s, writer idle after 15 s, all-idle disabled by the 0.
                     // These events drive IdleHandler once the handshake completes.
                     channel.Pipeline.AddLast(new IdleStateHandler(60, 15, 0));
-                    pipeline.AddLast(new ConnectionHandler(identity, serializer, cardRegistry, commandObserver));
+                    channel.Pipeline.AddLast(new ConnectionHandler(identity, serializer, cardRegistry, commandObserver));
                 }));
         }
 
