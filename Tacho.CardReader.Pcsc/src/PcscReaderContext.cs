@@ -238,9 +238,9 @@ namespace Tacho.CardReader.Pcsc
                             // Wrong length: the command is resent with one extra zero byte
                             // appended, which acts as Le = 0. For example, a 4-byte command
                             // becomes 5 bytes ending in 00.
-                            var le = command.ToByteArray(this._reader.Protocol).Length;
-                            var correctedAPDU = new byte[le + 1];
-                            Array.Copy(command.ToByteArray(this._reader.Protocol), correctedAPDU, le);
+                            var commandLength = command.ToByteArray(this._reader.Protocol).Length;
+                            var correctedAPDU = new byte[commandLength + 1];
+                            Array.Copy(command.ToByteArray(this._reader.Protocol), correctedAPDU, commandLength);
                             response = this.Transmit(correctedAPDU);
                             break;
                         case SW1Code.ErrorP3Incorrect:
@@ -283,9 +283,9 @@ namespace Tacho.CardReader.Pcsc
             Log.Info($"{nameof(AddLeToReadBinaryCommand)}(Le:{le}/0x{le:X2}), {nameof(commandBytes)}: {BitConverter.ToString(commandBytes)}");
             if (commandBytes.Length < 5)
             {
-                var b = new byte[5];
-                Array.Copy(commandBytes, b, commandBytes.Length);
-                commandBytes = b;
+                var padded = new byte[5];
+                Array.Copy(commandBytes, padded, commandBytes.Length);
+                commandBytes = padded;
             }
 
             commandBytes[commandBytes.Length - 1] = le;
@@ -303,10 +303,10 @@ namespace Tacho.CardReader.Pcsc
             // The last byte of the reply (SW2) is the length asked for.
             var getAdditionalDataCommand = new GetResponseCommand(response[response.Length - 1]);
             Log.Debug($"[{this.ConnectionId}] APDU COMMAND TYPE: {getAdditionalDataCommand.GetType().Name}");
-            var resp2 = this.Transmit(getAdditionalDataCommand.ToByteArray(this._reader.Protocol));
-            if (resp2.Length > 1)
+            var additionalResponse = this.Transmit(getAdditionalDataCommand.ToByteArray(this._reader.Protocol));
+            if (additionalResponse.Length > 1)
             {
-                response = response.Take(response.Length - 2).Concat(resp2).ToArray();
+                response = response.Take(response.Length - 2).Concat(additionalResponse).ToArray();
                 Log.Info($"RequestAndAppendAdditionalData() -> Additional data response added, final response: {BitConverter.ToString(response)}");
             }
             else
