@@ -399,7 +399,7 @@ namespace Tacho.CardReader.Pcsc
         {
             var selectResult = await this.Transmit(0, ReaderCommands.SelectIcFile).ConfigureAwait(false);
 
-            Log.Trace($"[{this.ConnectionId}] {"IC"}>>: {BitConverter.ToString(ReaderCommands.SelectIcFile).Replace("-", string.Empty, StringComparison.Ordinal)}");
+            Log.Trace($"[{this.ConnectionId}] IC>>: {BitConverter.ToString(ReaderCommands.SelectIcFile).Replace("-", string.Empty, StringComparison.Ordinal)}");
 
             Log.Info($"[{this.ConnectionId}] Requesting to select IC file. {this._reader.Name}");
 
@@ -429,7 +429,7 @@ namespace Tacho.CardReader.Pcsc
         {
             var selectResult = await this.Transmit(0, ReaderCommands.SelectIccFile).ConfigureAwait(false);
 
-            Log.Trace($"[{this.ConnectionId}] {"ICC"}>>: {BitConverter.ToString(ReaderCommands.SelectIccFile).Replace("-", string.Empty, StringComparison.Ordinal)}");
+            Log.Trace($"[{this.ConnectionId}] ICC>>: {BitConverter.ToString(ReaderCommands.SelectIccFile).Replace("-", string.Empty, StringComparison.Ordinal)}");
 
             Log.Info($"[{this.ConnectionId}] Requesting to select ICC file. {this._reader.Name}");
 
@@ -461,7 +461,7 @@ namespace Tacho.CardReader.Pcsc
             var output = new byte[258];
             var outputLength = this._reader.Transmit(apdu, output);
             var buffer = output.AsSpan(0, outputLength).ToArray();
-            Log.Trace($"[{this.ConnectionId}] [{this._reader.Protocol}] <<: {BitConverter.ToString(buffer.ToArray()).Replace("-", string.Empty, StringComparison.Ordinal)}");
+            Log.Trace($"[{this.ConnectionId}] [{this._reader.Protocol}] <<: {BitConverter.ToString(buffer).Replace("-", string.Empty, StringComparison.Ordinal)}");
             return buffer;
         }
 
