@@ -63,15 +63,15 @@ namespace Tacho.CardReader.Apdu.Commands
         }
 
         /// <summary>
-        /// Value.
+        /// The single empty command instance.
         /// </summary>
-        internal static readonly Command Value = new EmptyCommand();
+        internal static readonly Command EmptyInstance = new EmptyCommand();
 
         /// <summary>
         /// Gets the empty command object. Singleton type.
         /// </summary>
         /// <value> The empty. </value>
-        public static Command Empty => Value;
+        public static Command Empty => EmptyInstance;
 
         /// <summary>
         /// Empty command.
