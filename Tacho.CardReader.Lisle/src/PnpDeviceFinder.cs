@@ -18,9 +18,9 @@ namespace Tacho.CardReader.Lisle
                 var query = $"SELECT * FROM Win32_PnPEntity WHERE DeviceID LIKE '{safeDeviceId}%'";
                 using (var serialPortSearcher = new ManagementObjectSearcher(@"root\CIMV2", query))
                 {
-                    foreach (var m in serialPortSearcher.Get().Cast<ManagementObject>())
+                    foreach (var device in serialPortSearcher.Get().Cast<ManagementObject>())
                     {
-                        var caption = m["Caption"].ToString();
+                        var caption = device["Caption"].ToString();
                         // Takes the text inside the last parentheses, e.g. "USB Serial Port
                         // (COM3)" gives "COM3"; captions without both brackets are skipped.
                         var startIndex = caption.LastIndexOf('(');
