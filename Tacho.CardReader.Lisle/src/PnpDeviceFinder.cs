@@ -28,8 +28,7 @@ namespace Tacho.CardReader.Lisle
 
                         if (startIndex >= 0 && endIndex >= 0 && endIndex >= startIndex)
                         {
-                            var name = caption.Substring(startIndex + 1, endIndex - startIndex - 1);
-                            yield return name;
+                            yield return caption.Substring(startIndex + 1, endIndex - startIndex - 1);
                         }
                     }
                 }
