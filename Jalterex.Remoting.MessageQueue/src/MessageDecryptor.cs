@@ -137,10 +137,7 @@ namespace Jalterex.Remoting.MessageQueue
                 // array, which Return ignores.
                 _arrayPool.Return(contentSegment);
                 _arrayPool.Return(signatureSegment);
-                if (decoder != null)
-                {
-                    decoder.Dispose();
-                }
+                decoder?.Dispose();
             }
         }
 
